@@ -45,6 +45,10 @@ namespace HDRender
         internal static ConfigEntry<AntiAliasing> AA;
         internal static ConfigEntry<FogQuality> FogQualityEntry;
         internal static ConfigEntry<EffectQuality> Ssao, Ssr;
+        /// <summary>
+        /// Host sync switches; they are not render settings, so no preset writes them.
+        /// </summary>
+        internal static ConfigEntry<bool> SyncToClients, AcceptHostSettings;
 
         /// <summary>
         /// Set once in Awake, from the plugins loaded at that moment.
@@ -143,15 +147,21 @@ namespace HDRender
                 "Screen-space reflection quality where the scene uses it. Game leaves it.");
             VerboseLog = Config.Bind("Testing", "Verbose log", false,
                 "Log what HD Render finds and changes (render textures, passes, lights).");
+            SyncToClients = Config.Bind("Sync", "Sync my settings to all players", false,
+                "Host only: send your render settings to every player with HD Render when they join and whenever you change them.");
+            AcceptHostSettings = Config.Bind("Sync", "Sync with host render settings", true,
+                "Render with the settings a host sends while in their lobby; off always keeps your own.");
 
             // A preset chosen anywhere is applied here, except when ApplyPreset or the Custom
             // switch in OnSettingChanged is the one setting it.
             PresetEntry.SettingChanged += (_, _) => {
                 if (!_applyingPreset) ApplyPreset(PresetEntry.Value);
             };
+            SyncToClients.SettingChanged += (_, _) => Net.OnHostSyncToggled(SyncToClients.Value);
+            AcceptHostSettings.SettingChanged += (_, _) => Net.OnClientAcceptToggled(AcceptHostSettings.Value);
             // All of these entries share one ConfigFile, so this loop ends with a single
             // subscription to its file-wide event. The handler therefore also fires for
-            // PresetEntry and VerboseLog and has to filter them out.
+            // PresetEntry, VerboseLog and the two sync switches and has to filter them out.
             foreach (var e in new ConfigEntryBase[] {
                 HDResolution, RenderScale, Posterize, PosterizeStrength, FilmGrain, FilmGrainStrength,
                 Chromatic, ChromaticStrength, DepthOfField, SoftenFog, FogDensity, SoftenFogIndoors, AA, Anisotropic,
@@ -169,9 +179,10 @@ namespace HDRender
 
         private static void OnSettingChanged(object sender, SettingChangedEventArgs e)
         {
-            // Preset changes have their own subscriber, and the verbose flag changes nothing
-            // visible.
-            if (e.ChangedSetting == PresetEntry || e.ChangedSetting == VerboseLog) return;
+            // Preset changes and the sync switches have their own subscribers, and the verbose
+            // flag changes nothing visible.
+            if (e.ChangedSetting == PresetEntry || e.ChangedSetting == VerboseLog
+                || e.ChangedSetting == SyncToClients || e.ChangedSetting == AcceptHostSettings) return;
             // A manual change made while a named preset is active switches to Custom; the guard
             // stops that write from re-entering ApplyPreset through the preset subscriber.
             if (!_applyingPreset && PresetEntry.Value != Preset.Custom)
@@ -182,13 +193,13 @@ namespace HDRender
             // Skipped while a preset is being written, because ApplyPreset refreshes once at the
             // end: choosing Ultra writes twenty-two settings, each raising this event, yet only
             // one refresh happens.
-            if (!_applyingPreset) Driver.SettingsChanged();
+            if (!_applyingPreset) { Driver.SettingsChanged(); Net.OnLocalRenderSettingsChanged(); }
         }
 
         internal static void ApplyPreset(Preset p)
         {
             // Custom keeps the current values and only refreshes.
-            if (p == Preset.Custom) { Driver.SettingsChanged(); return; }
+            if (p == Preset.Custom) { Driver.SettingsChanged(); Net.OnLocalRenderSettingsChanged(); return; }
             _applyingPreset = true;
             try
             {
@@ -223,7 +234,43 @@ namespace HDRender
             // Runs after the guard is cleared. If a write throws, the finally still clears the
             // guard but this refresh is skipped.
             Driver.SettingsChanged();
+            Net.OnLocalRenderSettingsChanged();
         }
+
+        /// <summary>
+        /// This player's own settings, read from the entries.
+        /// </summary>
+        internal static RenderSettings LocalSettings() => new RenderSettings
+        {
+            Preset = PresetEntry.Value,
+            HDResolution = HDResolution.Value,
+            Posterize = Posterize.Value,
+            FilmGrain = FilmGrain.Value,
+            Chromatic = Chromatic.Value,
+            DepthOfField = DepthOfField.Value,
+            SoftenFog = SoftenFog.Value,
+            SoftenFogIndoors = SoftenFogIndoors.Value,
+            Anisotropic = Anisotropic.Value,
+            RenderScale = RenderScale.Value,
+            PosterizeStrength = PosterizeStrength.Value,
+            FilmGrainStrength = FilmGrainStrength.Value,
+            ChromaticStrength = ChromaticStrength.Value,
+            FogDensity = FogDensity.Value,
+            AA = AA.Value,
+            FogQuality = FogQualityEntry.Value,
+            ShadowDistance = ShadowDistance.Value,
+            SunShadowRes = SunShadowRes.Value,
+            LampShadowRes = LampShadowRes.Value,
+            MipLimit = MipLimit.Value,
+            LodBias = LodBias.Value,
+            Ssao = Ssao.Value,
+            Ssr = Ssr.Value,
+        };
+
+        /// <summary>
+        /// What the world renders with: the host's settings while following a host, else our own.
+        /// </summary>
+        internal static RenderSettings Effective => Net.IsFollowingHost ? Net.HostSettings : LocalSettings();
 
         /// <summary>
         /// Passes and Quality test this before the individual settings, so Vanilla wins whatever
