@@ -9,30 +9,25 @@ namespace HDRender.Tests
 {
     public class ResolutionTests
     {
-        private static string Size() => $"{Host.GameCamera.targetTexture.width}x{Host.GameCamera.targetTexture.height}";
+        // Runs the menu command and a frame, then reads the player view's size.
+        private static string SizeAfter(string command)
+        {
+            Host.Run(command);
+            Host.Run("frames 1");
+            return $"{Host.GameCamera.targetTexture.width}x{Host.GameCamera.targetTexture.height}";
+        }
 
         [Fact]
         public void PlayerViewFollowsScreenAndScaleAndGoesBack()
         {
             Game.Start();
-            Assert.Equal("1920x1080", Size());
+            Assert.Equal("1920x1080", SizeAfter("show"));
             Assert.Equal("render 1920x1080 (HD, 100%)", Resolution.Status);
-
-            Host.Run("set \"Render scale %\" 150");
-            Host.Run("frames 1");
-            Assert.Equal("2880x1620", Size());
-
-            Host.Run("toggle \"HD resolution\"");
-            Host.Run("frames 1");
-            Assert.Equal("860x520", Size());
+            Assert.Equal("2880x1620", SizeAfter("set \"Render scale %\" 150"));
+            Assert.Equal("860x520", SizeAfter("toggle \"HD resolution\""));
             Assert.Equal("render 860x520 (game)", Resolution.Status);
-
-            Host.Run("toggle \"HD resolution\"");
-            Host.Run("frames 1");
-            Assert.Equal("2880x1620", Size());
-            Host.Run("pick Preset 0");
-            Host.Run("frames 1");
-            Assert.Equal("860x520", Size());
+            Assert.Equal("2880x1620", SizeAfter("toggle \"HD resolution\""));
+            Assert.Equal("860x520", SizeAfter("pick Preset 0"));
         }
     }
 }
