@@ -44,10 +44,20 @@ namespace UnityEngine.Rendering
 
     public abstract class VolumeComponent
     {
-        internal VolumeParameter[] parameters => GetType()
-            .GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-            .Where(f => typeof(VolumeParameter).IsAssignableFrom(f.FieldType))
-            .Select(f => (VolumeParameter)f.GetValue(this)).ToArray();
+        // Each component type's parameter fields, looked up once: the stack is refilled every frame.
+        private static readonly Dictionary<Type, FieldInfo[]> _fields = new();
+
+        internal VolumeParameter[] parameters
+        {
+            get
+            {
+                Type t = GetType();
+                if (!_fields.TryGetValue(t, out FieldInfo[] fields))
+                    _fields[t] = fields = t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                        .Where(f => typeof(VolumeParameter).IsAssignableFrom(f.FieldType)).ToArray();
+                return Array.ConvertAll(fields, f => (VolumeParameter)f.GetValue(this));
+            }
+        }
     }
 
     public class VolumeProfile : ScriptableObject
