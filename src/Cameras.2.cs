@@ -12,7 +12,7 @@ using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
 
-namespace HDRender;
+namespace HDRender.Older;
 
 /// <summary>
 /// Setting-driven camera data: AA mode, LOD bias. Each camera's vanilla values are captured once so

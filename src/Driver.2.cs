@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
 
-namespace HDRender;
+namespace HDRender.Older;
 
 /// <summary>
 /// Reapplies the settings when they change or a scene loads, and polls for HD objects that can show up

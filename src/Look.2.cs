@@ -13,7 +13,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
 
-namespace HDRender;
+namespace HDRender.Older;
 
 /// <summary>
 /// Per-frame visual layer, run as a postfix on HDCamera.UpdateVolumeAndPhysicalParameters: the lookdev

@@ -10,7 +10,7 @@ using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using HarmonyLib;
 
-namespace HDRender;
+namespace HDRender.Older;
 
 /// <summary>
 /// Registers the in-game rows with ModMenu. The registration lives behind [MethodImpl(NoInlining)]:

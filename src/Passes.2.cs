@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
 
-namespace HDRender
+namespace HDRender.Older
 {
     /// <summary>
     /// Keeps the scene's full-screen screen passes
