@@ -72,9 +72,9 @@ namespace HDRender
         {
             // Under Vanilla or with the other resolution mod both multipliers are 1, which
             // restores every tracked light.
-            bool raise = Plugin.IsVanilla || Plugin.OtherHdMod;
-            int sun = raise ? 1 : Plugin.SunShadowRes.Value;
-            int lamp = raise ? 1 : Plugin.LampShadowRes.Value;
+            bool leaveToGame = Plugin.IsVanilla || Plugin.OtherHdMod;
+            int sun = leaveToGame ? 1 : Plugin.SunShadowRes.Value;
+            int lamp = leaveToGame ? 1 : Plugin.LampShadowRes.Value;
             bool changed = sun != _lastSun || lamp != _lastLamp;
             _lastSun = sun;
             _lastLamp = lamp;
