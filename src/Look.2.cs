@@ -105,13 +105,13 @@ internal static class Look
             if (Plugin.FogQualityEntry.Value != FogQuality.Game && fog.enableVolumetricFog.value)
                 RaiseFogQuality(fog, Plugin.FogQualityEntry.Value == FogQuality.High);
         }
-        if (Plugin.Ssao.Value != RowQuality.Game)
+        if (Plugin.Ssao.Value != EffectQuality.Game)
         {
             var ao = stack.GetComponent<ScreenSpaceAmbientOcclusion>();
             // The row's enum value minus one is written as the quality level.
             if (ao != null) ao.quality.value = (int)Plugin.Ssao.Value - 1;
         }
-        if (Plugin.Ssr.Value != RowQuality.Game)
+        if (Plugin.Ssr.Value != EffectQuality.Game)
         {
             var ssr = stack.GetComponent<ScreenSpaceReflection>();
             if (ssr != null) ssr.quality.value = (int)Plugin.Ssr.Value - 1;

@@ -108,14 +108,14 @@ namespace HDRender
                 if (r.FogQuality != FogQuality.Game && fog.enableVolumetricFog.value)
                     RaiseFogQuality(fog, r.FogQuality == FogQuality.High);
             }
-            if (r.Ssao != 0) // Game leaves the scene's quality alone
+            if (r.Ssao != EffectQuality.Game) // Game leaves the scene's quality alone
             {
                 var ao = stack.GetComponent<ScreenSpaceAmbientOcclusion>();
                 // The enum value minus one becomes the volume's quality index, so a value of 3
                 // writes 2.
                 if (ao != null) ao.quality.value = (int)r.Ssao - 1;
             }
-            if (r.Ssr != 0)
+            if (r.Ssr != EffectQuality.Game)
             {
                 var ssr = stack.GetComponent<ScreenSpaceReflection>();
                 if (ssr != null) ssr.quality.value = (int)r.Ssr - 1;
