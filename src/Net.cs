@@ -189,8 +189,7 @@ namespace HDRender
             // The hello carries just the version byte and goes to the server id, reliably and in
             // order.
             using var w = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
-            byte v = ProtoVersion;
-            w.WriteValueSafe(v);
+            w.WriteValueSafe(ProtoVersion);
             _session.CustomMessagingManager.SendNamedMessage(HelloMsg, NetworkManager.ServerClientId, w,
                 NetworkDelivery.ReliableSequenced);
             Plugin.Verbose("sent HDRender hello to host");
@@ -278,8 +277,7 @@ namespace HDRender
             // 64 bytes covers the largest message: 1 version byte + 1 flag byte + 46 settings
             // bytes = 48.
             using var w = new FastBufferWriter(64, Unity.Collections.Allocator.Temp);
-            byte version = ProtoVersion;
-            w.WriteValueSafe(version);
+            w.WriteValueSafe(ProtoVersion);
             w.WriteValueSafe(active);
             if (active)
                 s.Write(w);
