@@ -67,27 +67,22 @@ namespace HDRender
 
             // Each enum goes out as a single byte, so its underlying values must fit 0 to 255.
             // TryRead casts each byte back to the same enum.
-            var preset = (byte)Preset;
-            w.WriteValueSafe(preset);
+            w.WriteValueSafe((byte)Preset);
             w.WriteValueSafe(bits);
             w.WriteValueSafe(RenderScale);
             w.WriteValueSafe(PosterizeStrength);
             w.WriteValueSafe(FilmGrainStrength);
             w.WriteValueSafe(ChromaticStrength);
             w.WriteValueSafe(FogDensity);
-            var aa = (byte)AA;
-            w.WriteValueSafe(aa);
-            var fq = (byte)FogQuality;
-            w.WriteValueSafe(fq);
+            w.WriteValueSafe((byte)AA);
+            w.WriteValueSafe((byte)FogQuality);
             w.WriteValueSafe(ShadowDistance);
             w.WriteValueSafe(SunShadowRes);
             w.WriteValueSafe(LampShadowRes);
             w.WriteValueSafe(MipLimit);
             w.WriteValueSafe(LodBias);
-            var ssao = (byte)Ssao;
-            w.WriteValueSafe(ssao);
-            var ssr = (byte)Ssr;
-            w.WriteValueSafe(ssr);
+            w.WriteValueSafe((byte)Ssao);
+            w.WriteValueSafe((byte)Ssr);
         }
 
         // False = short or malformed packet.
@@ -115,10 +110,10 @@ namespace HDRender
             r.ReadValueSafe(out byte ssao);
             r.ReadValueSafe(out byte ssr);
 
-            // Enum bytes above these limits reject the whole packet rather than being clamped, so
-            // no unmatched number is cast to an enum. The limits are literals, so they have to be
-            // kept in step with the enum definitions.
-            if (preset > 3 || aa > 4 || fogQuality > 2 || ssao > 3 || ssr > 3)
+            // Enum bytes above each enum's last value reject the whole packet rather than being
+            // clamped, so no unmatched number is cast to an enum.
+            if (preset > (byte)Preset.Custom || aa > (byte)AntiAliasing.TAA || fogQuality > (byte)FogQuality.High
+                || ssao > (byte)EffectQuality.High || ssr > (byte)EffectQuality.High)
                 return false;
 
             // Numbers are clamped rather than rejected, so a RenderScale of 250 becomes 200 and a
