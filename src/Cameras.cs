@@ -143,7 +143,7 @@ namespace HDRender
             List<HDAdditionalCameraData> dead = null;
             foreach (HDAdditionalCameraData hd in _saved.Keys)
             {
-                if (hd == null) (dead ??= new List<HDAdditionalCameraData>()).Add(hd!);
+                if (hd == null) (dead ??= new List<HDAdditionalCameraData>()).Add(hd);
             }
             if (dead != null) foreach (HDAdditionalCameraData hd in dead) _saved.Remove(hd);
         }
