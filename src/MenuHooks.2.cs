@@ -18,7 +18,7 @@ namespace HDRender.Older;
 /// </summary>
 internal static class MenuHooks
 {
-    internal const string ModMenuGuid = "example.lethalcompany.modmenu";
+    internal const string ModMenuGuid = "zenlebex.lethalcompany.modmenu";
     private const string Tab = "HD Render";
     /// <summary>
     /// Shared suffix for most row descriptions.

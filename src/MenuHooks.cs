@@ -16,7 +16,7 @@ namespace HDRender
     // the plugin only has to apply what it reads.
     internal static class MenuHooks
     {
-        internal const string ModMenuGuid = "modauthor.lethalcompany.modmenu";
+        internal const string ModMenuGuid = "zenlebex.lethalcompany.modmenu";
         private const string Tab = "HD Render";
         /// <summary>
         /// Appended to the notes of rows whose value the host's pushed settings can replace.

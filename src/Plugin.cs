@@ -22,7 +22,7 @@ namespace HDRender
     /// plugin still loads when it is absent.
     /// </summary>
     [BepInPlugin(Guid, "HDRender", Version)]
-    [BepInDependency("zenlebex.lethalcompany.modmenu", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(MenuHooks.ModMenuGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         internal const string Guid = "zenlebex.lethalcompany.hdrender";
@@ -86,7 +86,7 @@ namespace HDRender
             SceneManager.sceneLoaded += (s, m) => Driver.SceneChanged();
 
             // Menu hooks are registered only when the menu plugin is actually loaded.
-            if (Chainloader.PluginInfos.ContainsKey("zenlebex.lethalcompany.modmenu")) MenuHooks.Register();
+            if (Chainloader.PluginInfos.ContainsKey(MenuHooks.ModMenuGuid)) MenuHooks.Register();
 
             Log.LogInfo($"HDRender {Version} loaded (preset {PresetEntry.Value}).");
         }
